@@ -1,0 +1,18 @@
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Threading;
+using Microsoft.FlightSimulator.SimConnect;
+
+namespace VelleBex.Sim;
+
+/// <summary>
+/// Pack = 1 adds no padding, so this is exactly 16 bytes in the declared order.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Pack = 1)]
+public struct ApHead
+{
+	public double Lat;
+
+	public double Lon;
+}

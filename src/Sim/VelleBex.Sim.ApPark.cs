@@ -1,0 +1,25 @@
+using System;
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Threading;
+using Microsoft.FlightSimulator.SimConnect;
+
+namespace VelleBex.Sim;
+
+/// <summary>
+/// No padding: 20 bytes. Reordering or retyping a field shifts every later offset.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Pack = 1)]
+public struct ApPark
+{
+	public int Type;
+
+	public int Name;
+
+	public uint Number;
+
+	public float X;
+
+	public float Z;
+}

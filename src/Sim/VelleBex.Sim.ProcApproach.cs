@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Threading;
+using Microsoft.FlightSimulator.SimConnect;
+
+namespace VelleBex.Sim;
+
+/// <summary>
+/// Four ints with no padding make 16 bytes. Field order must match the incoming layout.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Pack = 1)]
+public struct ProcApproach
+{
+	public int Type;
+
+	public int Suffix;
+
+	public int Num;
+
+	public int Des;
+}

@@ -1,0 +1,18 @@
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Threading;
+using Microsoft.FlightSimulator.SimConnect;
+
+namespace VelleBex.Sim;
+
+/// <summary>
+/// Two ints with no padding make 8 bytes, with Num before Des.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Pack = 1)]
+public struct ProcRunway
+{
+	public int Num;
+
+	public int Des;
+}
