@@ -10,14 +10,6 @@ namespace VelleBex.Sim {
             Airport = 100
         }
 
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)] struct ProcName    { [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string Name; }
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)] struct ProcRunway  { public int Num; public int Des; }
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)] struct ProcApproach{ public int Num; public int Des; public int Type; public int Suffix; }
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)] struct ProcLeg     {
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 8)] public string Fix;
-            public double Lat; public double Lon;
-        }
-
         public void Define(SimConnect s) {
             s.RegisterFacilityDataDefineStruct<ProcName>(SIMCONNECT_FACILITY_DATA_TYPE.DEPARTURE);
             s.RegisterFacilityDataDefineStruct<ProcName>(SIMCONNECT_FACILITY_DATA_TYPE.ARRIVAL);
@@ -74,7 +66,7 @@ namespace VelleBex.Sim {
         /// A number of zero or less gives "". Designator 1, 2 and 3 give L, R and C. For example,
         /// (4, 1) gives "04L".
         /// </summary>
-        static string Rwy(int num, int des) {
+        internal static string Rwy(int num, int des) {
             if (num <= 0) return "";
             string d = des == 1 ? "L" : des == 2 ? "R" : des == 3 ? "C" : "";
             return num.ToString("00") + d;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Threading;
 using Microsoft.FlightSimulator.SimConnect;
 
 namespace VelleBex.Sim;

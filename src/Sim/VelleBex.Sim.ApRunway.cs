@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Threading;
 using Microsoft.FlightSimulator.SimConnect;
 
 namespace VelleBex.Sim;
