@@ -1106,17 +1106,18 @@ namespace VelleBex
             _lastResume = DateTime.UtcNow;
             var snap = _pending;
             var now = DateTime.UtcNow;
-            double distanceNm, groundSpeed;
+            double minutes, distanceNm;
             // Live telemetry counts only while the sim is connected. Otherwise the decision uses
             // the snapshot alone.
-            var action = Recovery.Decide(snap, now, _sim != null && _sim.Connected ? _lastT : (Telemetry?)null, _flightCfg, out distanceNm, out groundSpeed);
+            var action = Recovery.Decide(snap, now, _sim != null && _sim.Connected ? _lastT : (Telemetry?)null, _flightCfg, out minutes, out distanceNm);
             Post("resume", new
             {
                 ok = action,
                 phase = _pending.Phase,
                 title = _pending.Title,
                 nm = Math.Round(distanceNm),
-                kt = Math.Round(groundSpeed),
+                kt = Math.Round(_lastT?.GsKt ?? 0),
+                min = Math.Round(minutes),
                 maxMinutes = _flightCfg.ResumeMaxMinutes,
                 maxNm = _flightCfg.ResumeMaxNm
             });
