@@ -22,6 +22,7 @@ namespace VelleBex.Tests
             var r = new AirportReader();
             r.Define(Sc);
             r.Request(Sc, "LZIB");
+            r.Request(Sc, "LKPR");
             r.Item(Rec(new ApHead { Lat = 48, Lon = 17 }, SIMCONNECT_FACILITY_DATA_TYPE.AIRPORT));
             r.Item(Rec(new ApRunway { Lat = 48, Lon = 17.02, Hdg = 90, Len = 3000, N1 = 4, D1 = 1, N2 = 22, D2 = 2 }, SIMCONNECT_FACILITY_DATA_TYPE.RUNWAY));
             r.Item(Rec(new ApPark { Name = 12, Number = 5, X = 100, Z = -50 }, SIMCONNECT_FACILITY_DATA_TYPE.TAXI_PARKING));
@@ -41,7 +42,7 @@ namespace VelleBex.Tests
             Assert.Equal(48 - 50 / 111120.0, a.Stands[0].Lat, 9);
             Assert.True(a.Stands[0].Lon > 17);
 
-            // Result clears what it collected; an airport without runways gives null.
+            // Result clears what it collected; the second airport came without runways.
             r.Item(Rec(new ApHead { Lat = 48, Lon = 17 }, SIMCONNECT_FACILITY_DATA_TYPE.AIRPORT));
             Assert.Null(r.Result());
         }

@@ -26,13 +26,16 @@ namespace VelleBex.Sim {
             foreach (string name in order) s.AddToFacilityDefinition(Id.Airport, name);
         }
 
+        /// <summary>
+        /// Replies come in the order of the requests, so the departure and arrival may be asked
+        /// for back to back.
+        /// </summary>
         public void Request(SimConnect s, string icao) {
-            Clear();
-            _icao = icao;
+            _icaos.Enqueue(icao);
             s.RequestFacilityData(Id.Airport, Id.Airport, icao, "");
         }
 
-        string _icao;
+        readonly Queue<string> _icaos = new Queue<string>();
         ApHead? _head;
         readonly List<ApRunway> _runways = new List<ApRunway>();
         readonly List<ApPark> _parking = new List<ApPark>();
@@ -52,9 +55,10 @@ namespace VelleBex.Sim {
         /// came. The collected records are cleared either way.
         /// </summary>
         public AirportInfo Result() {
+            var icao = _icaos.Count > 0 ? _icaos.Dequeue() : null;
             try {
                 if (_runways.Count == 0) return null;
-                var a = new AirportInfo { Icao = _icao };
+                var a = new AirportInfo { Icao = icao };
                 foreach (var r in _runways) {
                     // The record gives the runway's centre; each threshold lies half the length
                     // before it in its own landing direction.
