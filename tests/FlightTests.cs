@@ -134,6 +134,35 @@ namespace VelleBex.Tests
         }
 
         [Fact]
+        public void RefuelTeleportAndGapAreCountedApart()
+        {
+            var f = new Flight(Shipped, false) { T = { AltFt = 3000, AglFt = 2500, Eng1 = 1, LightStates = 23, GsKt = 150 } };
+            f.Run(5);
+            f.T.FuelLbs += 200;
+            f.Run(1);
+            Assert.Equal(200 * Tracker.LbsToKg, f.Trk.RefuelKg, 6);
+            Assert.Equal("Fuel added during the flight", f.Trk.Deductions.Single().Item1);
+            // Burned fuel stays start minus current.
+            Assert.Equal(f.Trk.FuelStartKg, f.Trk.FuelKg, 6);
+
+            double nm = f.Trk.DistanceNm;
+            f.T.Lat += 1;
+            f.Run(1);
+            Assert.Equal(1, f.Trk.TeleportCount);
+            Assert.Equal(nm, f.Trk.DistanceNm, 6);
+
+            double paused = f.Trk.PausedSeconds, flown = f.Trk.FlightMinutes;
+            f.Now = f.Now.AddSeconds(9);
+            f.Run(1);
+            Assert.Equal(paused + 10, f.Trk.PausedSeconds, 6);
+            Assert.Equal(flown, f.Trk.FlightMinutes, 6);
+            // Within 30 s of the gap a fuel rise is no refuel.
+            f.T.FuelLbs += 200;
+            f.Run(1);
+            Assert.Single(f.Trk.Deductions);
+        }
+
+        [Fact]
         public void LvarFlagsSetLightsBrakeAndSystems()
         {
             var p = new Profile

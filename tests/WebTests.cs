@@ -4,10 +4,13 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
+using VelleBex.Flight;
 using VelleBex.Web;
 using Xunit;
 
@@ -161,6 +164,70 @@ namespace VelleBex.Tests
                 Assert.Equal(new[] { "proc", "LZIB", null, null }, asked);
             }
             finally { t.Stop(); }
+        }
+
+        /// <summary>The airline web as AmberApi's handler: records each request and answers by path.</summary>
+        sealed class FakeWeb : HttpMessageHandler
+        {
+            public readonly List<string> Seen = new List<string>();
+            public Func<string, (int, string)> Answer;
+
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken c)
+            {
+                Seen.Add(r.Method + " " + r.RequestUri.AbsolutePath + (r.Content == null ? "" : " " + await r.Content.ReadAsStringAsync(c)));
+                var (status, text) = Answer(r.RequestUri.AbsolutePath);
+                return new HttpResponseMessage((HttpStatusCode)status) { Content = new StringContent(text) };
+            }
+        }
+
+        [Fact]
+        public async Task FlightIsReportedThroughTheQueue()
+        {
+            var web = new FakeWeb { Answer = p => (200, "{\"data\":{\"id\":\"P1\",\"state\":4}}") };
+            using var api = new AmberApi("https://va.test/", "key", web);
+            var file = Path.Combine(Path.GetTempPath(), "VelleBexQueue-" + Guid.NewGuid().ToString("N") + ".json");
+            try
+            {
+                var link = new AcarsLink(api, file);
+                var bid = JsonDocument.Parse("{\"flight\":{\"id\":\"f1\",\"airline_id\":1,\"flight_number\":123,\"dpt_airport_id\":\"LZIB\",\"arr_airport_id\":\"LFPG\"," +
+                    "\"simbrief\":{\"id\":\"sb1\",\"aircraft_id\":7,\"subfleet\":{\"fares\":[{\"id\":3,\"count\":150},{\"id\":4}]}}}}").RootElement;
+                var body = AcarsLink.PrefileBody(bid, "NIT1A", 36000, "", 13228, null, 642, 105, AcarsLink.AircraftId(bid).Value);
+                Assert.Equal("P1", await link.Prefile(body));
+                Assert.Contains("\"aircraft_id\":7", web.Seen[0]);
+                Assert.Contains("\"fares\":[{\"id\":3,\"count\":150}]", web.Seen[0]);
+                Assert.DoesNotContain("alt_airport_id", web.Seen[0]);
+
+                link.Status("P1", "BST");
+                link.Position("P1", new Dictionary<string, object> { ["lat"] = 48.1 });
+                link.Log("P1", "Started boarding", 48.1, 17.2, new DateTime(2026, 12, 1, 10, 0, 0));
+                // Offline: everything stays queued, on disk too.
+                web.Answer = p => (503, "down");
+                Assert.False(await link.Flush());
+                Assert.Equal(3, new AcarsLink(api, file).Pending);
+                // A rejected write is dropped and the rest still goes, in order.
+                web.Answer = p => p.EndsWith("/position") ? (422, "bad") : (200, "");
+                web.Seen.Clear();
+                Assert.True(await link.Flush());
+                Assert.Equal(0, link.Pending);
+                Assert.Equal(new[] { "PUT /api/pireps/P1/update", "POST /api/pireps/P1/acars/position", "POST /api/pireps/P1/acars/logs" }, web.Seen.ConvertAll(x => x.Substring(0, x.IndexOf(' ', 5))));
+                Assert.Contains("2026-12-01 10:00:00", web.Seen[2]);
+                Assert.StartsWith("HTTP 422", link.LastError);
+
+                var trk = new Tracker(FlightConfig.Load(Path.Combine(AppContext.BaseDirectory, "ui", "data")));
+                trk.Fields["flight-interrupted"] = "true";
+                trk.Fields["arrival-gate"] = "";
+                trk.Fields["landing-rate"] = "-180.00";
+                var fb = AcarsLink.FileBody(trk, null);
+                Assert.Equal(new[] { "landing-rate" }, ((Dictionary<string, string>)fb["fields"]).Keys);
+                Assert.False(fb.ContainsKey("notes"));
+                // A 401 while filing keeps the report for another try.
+                link.Status("P1", "ONB");
+                web.Answer = p => (401, "unauthenticated");
+                await Assert.ThrowsAsync<IOException>(() => link.File_("P1", fb));
+                web.Answer = p => (200, "{\"data\":{\"state\":4}}");
+                Assert.Equal(4, await link.File_("P1", fb));
+            }
+            finally { File.Delete(file); }
         }
     }
 }
