@@ -61,14 +61,9 @@ namespace VelleBex.Flight
         public double ResumeMaxMinutes { get; set; }
         public double ResumeMaxNm { get; set; }
 
-        public static FlightConfig Load(string dir)
-        {
-            var cfg = JsonSerializer.Deserialize<FlightConfig>(File.ReadAllText(Path.Combine(dir, "flight.json")),
+        public static FlightConfig Load(string dir) =>
+            JsonSerializer.Deserialize<FlightConfig>(File.ReadAllText(Path.Combine(dir, "flight.json")),
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-            // A profile written with "lvars": null still gets an empty map.
-            foreach (var p in cfg.Profiles) p.Lvars ??= new Dictionary<string, LvarFn>();
-            return cfg;
-        }
 
         /// <summary>
         /// The first profile with a pattern found in the title, ignoring case; otherwise, and for a
