@@ -144,9 +144,9 @@ namespace VelleBex
             _sim.AirportReady += a =>
             {
                 // Airport data is kept only when the ICAO matches the current departure or
-                // arrival. Anything else is ignored.
+                // arrival, both for a circuit. Anything else is ignored.
                 if (a.Icao == _dep) _trk.DepAirport = a;
-                else if (a.Icao == _arr) _trk.ArrAirport = a;
+                if (a.Icao == _arr) _trk.ArrAirport = a;
             };
             // Every touchdown goes to the page. The overlay opens only for a descent of at least 1
             // fpm (fpm <= -1.0).
@@ -551,8 +551,9 @@ namespace VelleBex
             switch (cmd)
             {
                 // The queue is replayed before any state is sent, so the page sees events in
-                // order. The connection is made before LoadUnsent, CheckUpdate and LoadPending,
-                // which rely on its state.
+                // order. The connection is made before LoadPending, LoadUnsent and CheckUpdate,
+                // which rely on its state; LoadPending goes first, as the other two skip while a
+                // recovery is pending.
                 case "ready":
                     _ready = true;
                     foreach (var m in _queue) Web.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(m));
@@ -569,9 +570,9 @@ namespace VelleBex
                     PostArgs("phase", _trk.Phase, 0);
                     await ConnectWeb();
                     Status();
+                    LoadPending();
                     LoadUnsent();
                     await CheckUpdate();
-                    LoadPending();
                     break;
 
                 case "proc":
@@ -645,6 +646,7 @@ namespace VelleBex
                     if (lg != "sk" && lg != "en") return;
                     _cfg.Lang = lg;
                     _cfg.Save();
+                    if (_tablet != null) _tablet.Lang = lg;
                     break;
                 case "chrome":
                     try
@@ -1007,6 +1009,7 @@ namespace VelleBex
                 _trk = new Tracker(_flightCfg);
                 _pirepId = prefiled;
                 _filed = false;
+                _unsentBody = null;
                 _depWx = false;
                 _shadowFile = null;
                 _track.Clear();

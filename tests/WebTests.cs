@@ -229,5 +229,45 @@ namespace VelleBex.Tests
             }
             finally { File.Delete(file); }
         }
+
+        [Fact]
+        public async Task QueueTakesWritesWhileItDrains()
+        {
+            int port = FreePort();
+            using var server = new HttpListener();
+            server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            server.Start();
+            var got = new List<string>();
+            _ = Task.Run(async () =>
+            {
+                while (server.IsListening)
+                {
+                    HttpListenerContext c;
+                    try { c = await server.GetContextAsync(); } catch (Exception) { return; }
+                    using (var r = new StreamReader(c.Request.InputStream))
+                        got.Add(JsonDocument.Parse(r.ReadToEnd()).RootElement.GetProperty("logs")[0].GetProperty("log").GetString());
+                    c.Response.Close();
+                }
+            });
+            var file = Path.Combine(Path.GetTempPath(), "VelleBexQueue-" + Guid.NewGuid().ToString("N") + ".json");
+            try
+            {
+                using var api = new AmberApi("http://127.0.0.1:" + port + "/", "key");
+                var link = new AcarsLink(api, file);
+                var sent = new List<string>();
+                // The sim's samples add a write each millisecond on one thread while the flush
+                // drains them on another, each over an HTTP round trip.
+                var adder = Task.Run(() =>
+                {
+                    for (int i = 0; i < 3000; i++) { sent.Add(i.ToString()); link.Log("P1", i.ToString(), 48.1, 17.2, DateTime.UtcNow); Thread.Sleep(1); }
+                });
+                var drain = Task.Run(async () => { while (!adder.IsCompleted || link.Pending > 0) if (!await link.Flush()) await Task.Delay(10); });
+                Assert.Same(drain, await Task.WhenAny(drain, Task.Delay(60000)));
+                await drain;
+                Assert.Equal(sent, got);
+                Assert.Equal("[]", File.ReadAllText(file));
+            }
+            finally { server.Stop(); File.Delete(file); }
+        }
     }
 }

@@ -31,8 +31,11 @@ namespace VelleBex.Web
         private readonly AmberApi _api;
         private readonly string _file;
         private readonly List<QueueOp> _q;
+        // Flush's continuations run on pool threads while the UI thread adds writes, so every
+        // use of _q and its file holds this lock.
+        private readonly object _lock = new object();
         private bool _busy; // overlapping clock ticks must not replay the same op concurrently
-        public int Pending { get { return _q.Count; } }
+        public int Pending { get { lock (_lock) return _q.Count; } }
 
         /// <summary>
         /// A null queueFile keeps the queue in memory only: Load returns an empty list and Save
@@ -57,7 +60,7 @@ namespace VelleBex.Web
             if (_file == null) return;
             // The whole queue is rewritten after every change. A failed write is swallowed, so the
             // ops stay queued in memory and reach disk with the next successful Save.
-            try { File.WriteAllText(_file, JsonSerializer.Serialize(_q)); } catch { }
+            lock (_lock) { try { File.WriteAllText(_file, JsonSerializer.Serialize(_q)); } catch { } }
         }
 
         /// <summary>
@@ -66,7 +69,7 @@ namespace VelleBex.Web
         /// queued write. A null body is stored as null, so Send attaches no content.
         /// </summary>
         private void Add(string method, string path, object body)
-        { _q.Add(new QueueOp { Method = method, Path = path, Body = body == null ? null : JsonSerializer.Serialize(body) }); Save(); }
+        { lock (_lock) { _q.Add(new QueueOp { Method = method, Path = path, Body = body == null ? null : JsonSerializer.Serialize(body) }); Save(); } }
 
         public void Status(string id, string status) { Add("PUT", "api/pireps/" + id + "/update", new Dictionary<string, object> { { "status", status } }); }
         public void Position(string id, Dictionary<string, object> p) { Add("POST", "api/pireps/" + id + "/acars/position", new { positions = new[] { p } }); }
@@ -95,11 +98,12 @@ namespace VelleBex.Web
             _busy = true;
             try
             {
-                while (_q.Count > 0)
+                while (Pending > 0)
                 {
                     // The head op is removed only after it was delivered or dropped, so a failure
                     // leaves it first and later writes can't overtake it.
-                    var op = _q[0];
+                    QueueOp op;
+                    lock (_lock) op = _q[0];
                     // Any 4xx except 401 and 429 falls through to RemoveAt and the drain
                     // continues. 401, 429, 5xx, HttpRequestException and TaskCanceledException
                     // (which includes the 20 s client timeout) end the drain with false and keep
@@ -109,8 +113,7 @@ namespace VelleBex.Web
                     catch (Exception ex) when (ex is ApiException || ex is HttpRequestException || ex is TaskCanceledException) { LastError = ex.Message; return false; }
                     // Saving after each removal means a crash mid-drain can repeat at most the one
                     // op that was delivered but not yet saved as gone.
-                    _q.RemoveAt(0);
-                    Save();
+                    lock (_lock) { _q.RemoveAt(0); Save(); }
                 }
                 return true;
             }
