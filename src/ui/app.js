@@ -20,9 +20,11 @@ const T = {
     score: "Skóre", profile: "Profil", status: "Stav", active: "aktívnych pravidiel", touchdown: "Dotyk", landing: "Pristátie",
     update: "Nová verzia", updating: "Aktualizujem na", updatefail: "Aktualizácia zlyhala", none: "žiadne", track: "Trasa",
     pilot: "Pilot", airport: "Letisko", fields: "Polia", flightTime: "Let", distance: "Vzdialenosť", landings: "Pristátia", refuel: "Dotankované", deductions: "Zrážky", interrupted: "Let prerušený",
+    bounces: "odrazy", outage: "výpadok", teleports: "teleporty", pts: "body", route: "Trať",
+    slot: { dep: "Odlet", pos: "Na trati", here: "Letisko" },
     resume: { ok: "Prerušený let je možné obnoviť.", wait: "Prerušený let čaká na simulátor.", type: "Iné lietadlo než v prerušenom lete.",
       far: "Lietadlo je príliš ďaleko od miesta prerušenia.", old: "Prerušený let je príliš starý.", closed: "Prerušený let bol uzavretý." },
-    send: { ready: "Let je ukončený.", nobid: "Vyber rezerváciu.", noaircraft: "Rezervácia nemá lietadlo.", nofares: "Rezervácia nemá náklad; let pokračuje.",
+    send: { ready: "Správa o lete je pripravená.", nobid: "Vyber rezerváciu.", noaircraft: "Rezervácia nemá lietadlo.", nofares: "Rezervácia nemá náklad; let pokračuje.",
       live: "Let sa odosiela na web.", shadow: "Let sa zaznamenáva len lokálne.", prefile: "Predbežné podanie zlyhalo.",
       cannot: "Let nie je možné odoslať.", filed: "Správa o lete odoslaná.", fail: "Odoslanie zlyhalo.", interrupted: "Prerušený let bol na webe zrušený." },
     sendBtn: "Odoslať správu", tabletFail: { net: "Žiadna sieť.", port: "Port 8743 je obsadený." },
@@ -46,9 +48,11 @@ const T = {
     score: "Score", profile: "Profile", status: "Status", active: "active rules", touchdown: "Touchdown", landing: "Landing",
     update: "New version", updating: "Updating to", updatefail: "Update failed", none: "none", track: "Track",
     pilot: "Pilot", airport: "Airport", fields: "Fields", flightTime: "Flight", distance: "Distance", landings: "Landings", refuel: "Refuelled", deductions: "Deductions", interrupted: "Flight interrupted",
+    bounces: "bounces", outage: "outage", teleports: "teleports", pts: "pts", route: "Route",
+    slot: { dep: "Departure", pos: "En route", here: "Airport" },
     resume: { ok: "The interrupted flight can be resumed.", wait: "The interrupted flight waits for the simulator.", type: "Another aircraft than in the interrupted flight.",
       far: "The aircraft is too far from where the flight stopped.", old: "The interrupted flight is too old.", closed: "The interrupted flight was closed." },
-    send: { ready: "The flight has ended.", nobid: "Choose a booking.", noaircraft: "The booking has no aircraft.", nofares: "The booking has no fares; the flight goes on.",
+    send: { ready: "The flight report is ready.", nobid: "Choose a booking.", noaircraft: "The booking has no aircraft.", nofares: "The booking has no fares; the flight goes on.",
       live: "The flight is reported to the web.", shadow: "The flight is recorded locally only.", prefile: "Prefiling failed.",
       cannot: "The flight can't be sent.", filed: "Flight report sent.", fail: "Sending failed.", interrupted: "The interrupted flight was cancelled on the web." },
     sendBtn: "Send report", tabletFail: { net: "No network.", port: "Port 8743 is busy." },
@@ -67,7 +71,8 @@ const table = (head, rows) => rows.length ? "<table><tr>" + head.map(h => "<th>"
 
 const S = {
   cfg: { lang: "sk" }, tel: null, bids: [], ofp: null, path: [], track: null, traffic: {}, notices: {},
-  status: null, phase: null, rules: null, send: null, resume: null, tablet: null, update: null, user: null, metar: {}
+  status: null, phase: null, rules: null, send: null, resume: null, tablet: null, update: null, user: null, metar: {},
+  flying: false, resumeGo: false, drawn: {}
 };
 const L = () => T[S.cfg.lang] || T.sk;
 
@@ -77,7 +82,10 @@ function labels() {
   for (const e of document.querySelectorAll("[data-t]")) e.textContent = L()[e.dataset.t];
   $("lang").value = S.cfg.lang;
   renderStatus(); renderPhase(); renderTel(); renderRules(); renderSend(); renderResume(); renderTablet(); renderUpdate();
-  renderNotices(); renderMetar(); renderOfp(); renderUser(); renderBids();
+  renderNotices(); renderMetar(); renderOfp(); renderUser(); renderBids(); renderTraffic();
+  $("key-state").textContent = S.cfg.key ? L().keySet : L().keyMissing;
+  for (const k in S.drawn) on[S.drawn[k][0]](S.drawn[k][1]);
+  for (const e of $("alog").children) e.textContent = e.dataset.at + " " + (S.cfg.lang === "en" ? e.dataset.en : e.dataset.sk);
 }
 
 function renderStatus() {
@@ -115,7 +123,7 @@ function renderRules() {
   $("rules").innerHTML = "<div class='grid'><div><span>" + esc(l.score) + "</span><b>" + r.score + "</b></div><div><span>" + esc(l.profile) +
     "</span><b>" + esc(r.profile) + "</b></div><div><span>" + esc(l.status) + "</span><b>" + esc(r.status) + "</b></div><div><span>" +
     esc(l.active) + "</span><b>" + r.active + "</b></div></div>" +
-    table([l.deductions, "×", "pts"], r.deductions.map(d => [esc(d.text), d.n, "−" + d.pts]));
+    table([l.deductions, "×", l.pts], r.deductions.map(d => [esc(d.text), d.n, "−" + d.pts]));
 }
 
 function renderSend() {
@@ -163,7 +171,7 @@ function renderNotices() {
 function renderMetar() {
   $("metar").innerHTML = ["dep", "pos", "here"].filter(k => S.metar[k]).map(k => {
     const m = S.metar[k];
-    return "<div><b>" + esc(k.toUpperCase()) + " " + esc(m.station) + "</b> <span class='muted'>" + esc(m.category) + " · " +
+    return "<div><b>" + esc(L().slot[k]) + " " + esc(m.station) + "</b> <span class='muted'>" + esc(m.category) + " · " +
       n(m.distNm, 1) + " nm · " + esc(m.obsTime) + "</span><pre>" + esc(m.raw) + "</pre>" + (m.taf ? "<pre class='muted'>" + esc(m.taf) + "</pre>" : "") + "</div>";
   }).join("");
 }
@@ -185,13 +193,13 @@ function renderUser() {
 function bidFlight(b) { return b && b.flight || {}; }
 
 function renderBids() {
-  const sel = $("bid"), keep = sel.value;
+  const sel = $("bid"), keep = sel.value, l = L();
   sel.innerHTML = "<option value='-1'>–</option>" + S.bids.map((b, i) => {
     const f = bidFlight(b);
     return "<option value='" + i + "'>" + esc((f.ident || f.flight_number || "") + " " + f.dpt_airport_id + "–" + f.arr_airport_id) + "</option>";
   }).join("");
   if (keep && keep < S.bids.length) sel.value = keep;
-  $("bids").innerHTML = table(["#", "DEP", "ARR", "Route"], S.bids.map(b => {
+  $("bids").innerHTML = table(["#", "DEP", "ARR", l.route], S.bids.map(b => {
     const f = bidFlight(b);
     return [esc(f.ident || f.flight_number), esc(f.dpt_airport_id), esc(f.arr_airport_id), esc(f.route)];
   }));
@@ -264,43 +272,47 @@ const on = {
     S.cfg = d;
     $("send").checked = d.send; $("simbrief").value = d.simbrief || ""; $("topmost").checked = d.alwaysOnTop;
     $("scale").value = String(d.uiScale); $("logfile").checked = d.logFile;
-    $("key-state").textContent = d.key ? L().keySet : L().keyMissing;
     labels();
   },
   notice: d => { if (d.gone) delete S.notices[d.id]; else S.notices[d.id] = d; renderNotices(); },
   log: a => {
     const text = S.cfg.lang === "en" ? a[1] : a[0], line = document.createElement("div");
-    line.textContent = new Date().toTimeString().substring(0, 8) + " " + text;
+    line.dataset.at = new Date().toTimeString().substring(0, 8); line.dataset.sk = a[0]; line.dataset.en = a[1];
+    line.textContent = line.dataset.at + " " + text;
     $("alog").appendChild(line); $("alog").scrollTop = 1e9;
     if (S.cfg.logFile) send("logline", { text });
   },
   flog: d => flog(d),
   floglist: d => { $("flog").innerHTML = ""; (d || []).forEach(flog); },
-  phase: a => { S.phase = a; renderPhase(); },
+  phase: a => { S.phase = a; if (a[0] === "onblock") S.flying = false; renderPhase(); },
   telemetry: d => {
     S.tel = d;
     const last = S.path[S.path.length - 1];
-    if (S.send && (S.send.state === "live" || S.send.state === "shadow") && (!last || Math.abs(last[0] - d.lat) + Math.abs(last[1] - d.lon) > 0.01)) S.path.push([d.lat, d.lon]);
+    if (S.flying && (!last || Math.abs(last[0] - d.lat) + Math.abs(last[1] - d.lon) > 0.01)) S.path.push([d.lat, d.lon]);
     renderTel(); drawMap();
   },
   rules: d => { S.rules = d; renderRules(); },
   summary: d => {
-    const l = L();
+    const l = L(), yes = v => v ? l.on : l.off;
     $("summary").innerHTML = (d.interrupted ? "<b>" + esc(l.interrupted) + "</b><br>" : "") + table(["", ""], [
       [l.score, d.score], [l.phase, esc(d.phase + " (" + d.status + ")")], [l.profile, esc(d.profile)], [l.block, n(d.blockMin) + " " + l.min],
       [l.flightTime, n(d.flightMin) + " " + l.min], [l.distance, n(d.nm, 1) + " nm"], [l.fuel, n(d.fuelKg) + " kg"], [l.landing, n(d.fpm) + " fpm · G " + n(d.g, 2)],
-      [l.landings, d.landings + " / bounces " + d.bounces + " / GA " + d.goArounds], ["IAS / flaps", n(d.ias) + " kt / " + n(d.flaps) + " %"],
-      [l.paused, n(d.paused) + " s · outage " + n(d.outage) + " s"], [l.rate, d.speed + "× · slew " + d.slew + " · teleports " + d.teleports],
+      [l.landings, d.landings + " / " + l.bounces + " " + d.bounces + " / GA " + d.goArounds], [l.ias + " / " + l.flaps, n(d.ias) + " kt / " + n(d.flaps) + " %"],
+      [l.paused, n(d.paused) + " s · " + l.outage + " " + n(d.outage) + " s"], [l.rate, d.speed + "× · " + l.slew + " " + yes(d.slew) + " · " + l.teleports + " " + d.teleports],
       [l.refuel, n(d.refuelKg) + " kg"]
-    ].map(r => [esc(r[0]), r[1]])) + "<h3>" + esc(l.deductions) + "</h3>" + table(["", "pts"], (d.deductions || []).map(x => [esc(x.text), "−" + x.pts])) +
+    ].map(r => [esc(r[0]), r[1]])) + "<h3>" + esc(l.deductions) + "</h3>" + table(["", l.pts], (d.deductions || []).map(x => [esc(x.text), "−" + x.pts])) +
       "<h3>" + esc(l.fields) + "</h3>" + table(["", ""], Object.keys(d.fields || {}).map(k => [esc(k), esc(d.fields[k])]));
   },
   sendstate: d => {
     S.send = d; renderSend();
     // A new tracker starts with each flight, so the plan goes again once it is running.
-    if (d.state === "live" || d.state === "shadow") { S.path = []; sendPlan(); send("tabletjob", { job: job() }); }
+    if (d.state === "live" || d.state === "shadow") { S.path = []; S.flying = true; sendPlan(); send("tabletjob", { job: job() }); }
   },
-  resume: d => { S.resume = d.mode === "closed" ? { ok: "closed" } : d; renderResume(); },
+  resume: d => {
+    // "done" follows a resume and a discard alike; only the resume flies on.
+    if (d.ok === "done" || d.mode === "closed") { S.flying = d.ok === "done" && S.resumeGo; S.resumeGo = false; }
+    S.resume = d.mode === "closed" ? { ok: "closed" } : d; renderResume();
+  },
   user: d => { S.user = d; renderUser(); },
   bids: d => { S.bids = Array.isArray(d) ? d : []; renderBids(); },
   pireps: d => {
@@ -372,9 +384,14 @@ const on = {
   fullscreen: d => { document.body.classList.toggle("full", d); $("full").textContent = d ? "×" : L().enlarge; drawMap(); }
 };
 
+// What these messages drew holds words, so it is kept and drawn again after a language switch.
+const drawn = { summary: "summary", pireps: "pireps", live: "live", proc: "proc", mapmetars: "mapmetars", atc59: "atc59",
+  touchdown59: "touch", landing: "touch", fullscreen: "fullscreen" };
+
 host.addEventListener("message", e => {
-  const m = e.data, f = m && on[m.type];
-  if (f) f(m.args !== undefined ? m.args : m.data);
+  const m = e.data, f = m && on[m.type], d = m && (m.args !== undefined ? m.args : m.data);
+  if (f && drawn[m.type]) S.drawn[drawn[m.type]] = [m.type, d];
+  if (f) f(d);
 });
 
 // ---- commands to the host ----
@@ -389,7 +406,11 @@ function job() {
   return { flight: f.ident || f.flight_number || o.flight || "", dep: $("dep").value.trim().toUpperCase(), arr: $("arr").value.trim().toUpperCase(), route: o.route || f.route || "" };
 }
 
-for (const b of document.querySelectorAll("[data-cmd]")) b.onclick = () => send(b.dataset.cmd);
+for (const b of document.querySelectorAll("[data-cmd]")) b.onclick = () => {
+  if (b.dataset.cmd.indexOf("resume") === 0) S.resumeGo = b.dataset.cmd === "resumego";
+  if (b.dataset.cmd === "endflight") S.flying = false;
+  send(b.dataset.cmd);
+};
 for (const b of document.querySelectorAll("[data-src]")) b.onclick = () => send("traffic59", { source: b.dataset.src });
 document.addEventListener("click", e => {
   const a = e.target.closest("a");
@@ -413,8 +434,12 @@ $("start").onclick = () => {
   send("start", { dep: j.dep, arr: j.arr, bid: +$("bid").value, route: o.route || j.route, level: o.level, alt: o.alt, blockFuel: o.blockFuel,
     zfw: o.zfw, nm: o.nm, min: o.min, icao: o.icao });
 };
-$("reset").onclick = () => { send("resetflight"); send("tabletjob", { job: null }); S.send = null; S.path = []; renderSend(); drawMap(); };
-$("discard").onclick = () => { send("discardflight"); send("tabletjob", { job: null }); S.send = null; S.path = []; renderSend(); drawMap(); };
+$("reset").onclick = () => {
+  send("resetflight"); send("tabletjob", { job: null }); S.send = null; S.path = []; S.flying = false; S.resume = null; renderSend(); renderResume(); drawMap();
+};
+$("discard").onclick = () => {
+  send("discardflight"); send("tabletjob", { job: null }); S.send = null; S.path = []; S.flying = S.resumeGo = false; renderSend(); drawMap();
+};
 $("full").onclick = () => send("fullscreen", { enabled: !document.body.classList.contains("full") });
 document.addEventListener("keydown", e => { if (e.key === "Escape" && document.body.classList.contains("full")) send("fullscreen", { enabled: false }); });
 
