@@ -69,27 +69,37 @@ namespace VelleBex.Tests
             return port;
         }
 
-        [Fact]
-        public async Task UpdaterChecksVersionJson()
+        /// <summary>An HTTP server on 127.0.0.1 that hands each request to answer, one at a time, then closes it.</summary>
+        static HttpListener Serve(Action<HttpListenerContext> answer, out string url)
         {
-            int port = FreePort();
-            using var server = new HttpListener();
-            server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            url = "http://127.0.0.1:" + FreePort() + "/";
+            var server = new HttpListener();
+            server.Prefixes.Add(url);
             server.Start();
-            var json = "";
             _ = Task.Run(async () =>
             {
                 while (server.IsListening)
                 {
                     HttpListenerContext c;
                     try { c = await server.GetContextAsync(); } catch (Exception) { return; }
-                    var b = Encoding.UTF8.GetBytes(json);
-                    c.Response.ContentLength64 = b.Length;
-                    c.Response.OutputStream.Write(b);
+                    answer(c);
                     c.Response.Close();
                 }
             });
-            var source = "http://127.0.0.1:" + port + "/updates/version.json";
+            return server;
+        }
+
+        [Fact]
+        public async Task UpdaterChecksVersionJson()
+        {
+            var json = "";
+            using var server = Serve(c =>
+            {
+                var b = Encoding.UTF8.GetBytes(json);
+                c.Response.ContentLength64 = b.Length;
+                c.Response.OutputStream.Write(b);
+            }, out var url);
+            var source = url + "updates/version.json";
             var mine = new Version(0, 0, 24, 0);
 
             json = "{\"version\":\"0.0.25\",\"notes\":\"Fixes\",\"url\":\"VelleBex-0.0.25.zip\",\"sha256\":\"AB\"}";
@@ -233,26 +243,16 @@ namespace VelleBex.Tests
         [Fact]
         public async Task QueueTakesWritesWhileItDrains()
         {
-            int port = FreePort();
-            using var server = new HttpListener();
-            server.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            server.Start();
             var got = new List<string>();
-            _ = Task.Run(async () =>
+            using var server = Serve(c =>
             {
-                while (server.IsListening)
-                {
-                    HttpListenerContext c;
-                    try { c = await server.GetContextAsync(); } catch (Exception) { return; }
-                    using (var r = new StreamReader(c.Request.InputStream))
-                        got.Add(JsonDocument.Parse(r.ReadToEnd()).RootElement.GetProperty("logs")[0].GetProperty("log").GetString());
-                    c.Response.Close();
-                }
-            });
+                using (var r = new StreamReader(c.Request.InputStream))
+                    got.Add(JsonDocument.Parse(r.ReadToEnd()).RootElement.GetProperty("logs")[0].GetProperty("log").GetString());
+            }, out var url);
             var file = Path.Combine(Path.GetTempPath(), "VelleBexQueue-" + Guid.NewGuid().ToString("N") + ".json");
             try
             {
-                using var api = new AmberApi("http://127.0.0.1:" + port + "/", "key");
+                using var api = new AmberApi(url, "key");
                 var link = new AcarsLink(api, file);
                 var sent = new List<string>();
                 // The sim's samples add a write each millisecond on one thread while the flush
