@@ -911,8 +911,9 @@ namespace VelleBex
         {
             try
             {
-                // A pending recovery takes precedence. The saved report is not loaded meanwhile.
-                if (_pending != null || !File.Exists(UnsentFile)) return;
+                // A pending recovery or a flight in progress takes precedence. The saved report is
+                // not loaded meanwhile.
+                if (_pending != null || _armed || !File.Exists(UnsentFile)) return;
                 using var doc = JsonDocument.Parse(File.ReadAllText(UnsentFile));
                 var r = doc.RootElement;
                 _pirepId = S(r, "pirep");
@@ -1088,7 +1089,8 @@ namespace VelleBex
         {
             try
             {
-                if (!File.Exists(FlightFile)) return;
+                // A flight in progress keeps its own flight.json; a page reload offers no recovery.
+                if (_armed || !File.Exists(FlightFile)) return;
                 _pending = JsonSerializer.Deserialize<FlightSnap>(File.ReadAllText(FlightFile));
                 ResumeState();
             }
@@ -1129,13 +1131,14 @@ namespace VelleBex
         /// <summary>
         /// Restores the positions of the shadow report ahead of the live track
         /// and posts the flown path, so an interrupted flight's earlier stretch
-        /// is drawn on the map after a resume too.
+        /// is drawn on the map after a resume too. A resume in the same session
+        /// finds them still in the track and on the map, and restores nothing.
         /// </summary>
         private void RestoreTrack()
         {
             try
             {
-                if (string.IsNullOrEmpty(_shadowFile) || !File.Exists(_shadowFile)) return;
+                if (_track.Count > 0 || string.IsNullOrEmpty(_shadowFile) || !File.Exists(_shadowFile)) return;
                 using var doc = JsonDocument.Parse(File.ReadAllText(_shadowFile));
                 if (!doc.RootElement.TryGetProperty("positions", out var ps) || ps.ValueKind != JsonValueKind.Array) return;
                 var path = new List<double[]>();
@@ -1193,6 +1196,7 @@ namespace VelleBex
             var id = _pending?.PirepId ?? _pirepId;
             if (id != null && !_filed) WebCancel(id);
             _pirepId = null; _filed = false;
+            _unsentBody = null;
             DropUnsent();
             _armed = false;
             var shadow = _pending?.ShadowFile ?? _shadowFile;
@@ -1355,8 +1359,9 @@ namespace VelleBex
             }
             catch (Exception)
             {
-                // A failed connection leaves _api null, so Status shows "wait" and the web loaders
-                // return early.
+                // A failed connection disposes the new client and leaves _api null, so Status shows
+                // "wait" and the web loaders return early.
+                _api?.Dispose();
                 _api = null;
                 Notice("connection", "Pripojenie k webu zlyhalo. Skontroluj API kľúč a sieť.", "Web connection failed. Check the API key and network.", "error");
             }

@@ -90,7 +90,13 @@ namespace VelleBex.Tests
             Assert.Equal("-180.00", t.Fields["landing-rate"]);
             Assert.Equal("Test Jet", t.Fields["aircraft"]);
             Assert.Equal("00m 30s", t.Fields["taxi-out-time"]);
+            Assert.Contains("taxi-in-start", t.Fields.Keys);
             Assert.Contains(t.AllLog, l => l.Text == "Flaps set to 2");
+
+            // Restored from a snapshot taken on block, the block time stays closed.
+            var back = Tracker.Restore(JsonSerializer.Deserialize<FlightSnap>(JsonSerializer.Serialize(t.Snap(null))), Shipped);
+            for (int i = 1; i <= 3; i++) back.Update(f.T, false, f.Now.AddSeconds(i));
+            Assert.Equal(t.BlockMinutes, back.BlockMinutes);
         }
 
         [Fact]

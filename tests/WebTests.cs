@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
@@ -116,6 +117,30 @@ namespace VelleBex.Tests
             Assert.Null(await Updater.Check(source, mine));
             server.Stop();
             Assert.Null(await Updater.Check("http://127.0.0.1:" + FreePort() + "/version.json", mine));
+        }
+
+        [Fact]
+        public async Task NearestMetarComesFromTheBoxWhenTheNamedStationIsFar()
+        {
+            // The ident query answers with a station 120 nm north; the box holds two nearer ones.
+            using var server = Serve(c =>
+            {
+                var json = c.Request.Url.Query.Contains("ids=")
+                    ? "[{\"icaoId\":\"LKPR\",\"lat\":50.2,\"lon\":17.21,\"rawOb\":\"LKPR 011000Z\"}]"
+                    : "[{\"icaoId\":\"LOWW\",\"lat\":48.11,\"lon\":16.57,\"rawOb\":\"LOWW 011000Z\"},{\"icaoId\":\"LZIB\",\"lat\":48.17,\"lon\":17.21,\"rawOb\":\"LZIB 011000Z\"}]";
+                var b = Encoding.UTF8.GetBytes(json);
+                c.Response.ContentLength64 = b.Length;
+                c.Response.OutputStream.Write(b);
+            }, out var url);
+            using var wx = new MetarService();
+            ((HttpClient)typeof(MetarService).GetField("_http", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wx)).BaseAddress = new Uri(url);
+
+            var m = await wx.Nearest(null, 48.2, 17.21);
+            Assert.Equal("LZIB 011000Z", m.Raw);
+            Assert.Equal(1.8, m.DistNm);
+            m = await wx.Nearest("LKPR", 48.2, 17.21);
+            Assert.Equal("LZIB", m.Station);
+            Assert.Equal("LKPR", m.ForIcao);
         }
 
         static byte[] Zip(string entry)

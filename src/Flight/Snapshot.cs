@@ -31,6 +31,7 @@ namespace VelleBex.Flight
         public double PausedSec { get; set; }
         public double OutageSec { get; set; }
         public DateTime? BlockOff { get; set; }
+        public DateTime? BlockOn { get; set; }
         public DateTime? TakeOff { get; set; }
         public DateTime? Landed { get; set; }
         public DateTime? TaxiOut { get; set; }

@@ -427,8 +427,7 @@ namespace VelleBex.Flight
                             if (_airSince >= 1.0 && _airSince < 2.0) Bounces++;
                         }
                     }
-                    else { _airSince = 0; if (t.GsKt < 30) { Set("taxiin"); _taxiInAt = now; Log("e", "Started taxi in"); Fields["taxi-in-start"] = Iso(now);
-        Fields.Remove("taxi-in-start"); } }
+                    else { _airSince = 0; if (t.GsKt < 30) { Set("taxiin"); _taxiInAt = now; Log("e", "Started taxi in"); Fields["taxi-in-start"] = Iso(now); } }
                     break;
                 case "taxiin":
                     // On block needs the aircraft stopped with all engines off and, when the
@@ -610,7 +609,7 @@ namespace VelleBex.Flight
                 LastLon = p?.Lon ?? _lastLon,
                 LastAlt = p?.AltFt ?? _lastAlt,
                 BlockSec = _blockSec, FlightSec = _flightSec, PausedSec = PausedSeconds, OutageSec = OutageSeconds,
-                BlockOff = BlockOff, TakeOff = TakeOff, Landed = Landed, TaxiOut = _taxiOut, TaxiIn = _taxiInAt,
+                BlockOff = BlockOff, BlockOn = BlockOn, TakeOff = TakeOff, Landed = Landed, TaxiOut = _taxiOut, TaxiIn = _taxiInAt,
                 DistanceNm = DistanceNm, FuelStartKg = FuelStartKg, FuelKg = FuelKg, LandingFpm = LandingFpm,
                 Landings = Landings, Bounces = Bounces, GoArounds = GoArounds, Teleports = TeleportCount, Slew = SlewUsed,
                 MaxRate = MaxSimRate, RefuelKg = RefuelKg, PlannedFl = PlannedFl,
@@ -634,7 +633,7 @@ namespace VelleBex.Flight
                 Phase = s.Phase, _title = s.Title, _model = s.AtcModel, _lastLat = s.LastLat, _lastLon = s.LastLon, _lastAlt = s.LastAlt,
                 _seen = true, _prevAt = s.SavedAt,
                 _blockSec = s.BlockSec, _flightSec = s.FlightSec, PausedSeconds = s.PausedSec, OutageSeconds = s.OutageSec,
-                BlockOff = s.BlockOff, TakeOff = s.TakeOff, Landed = s.Landed, _taxiOut = s.TaxiOut, _taxiInAt = s.TaxiIn,
+                BlockOff = s.BlockOff, BlockOn = s.BlockOn, TakeOff = s.TakeOff, Landed = s.Landed, _taxiOut = s.TaxiOut, _taxiInAt = s.TaxiIn,
                 DistanceNm = s.DistanceNm, FuelStartKg = s.FuelStartKg, FuelKg = s.FuelKg, LandingFpm = s.LandingFpm,
                 Landings = s.Landings, Bounces = s.Bounces, GoArounds = s.GoArounds, TeleportCount = s.Teleports, SlewUsed = s.Slew,
                 MaxSimRate = s.MaxRate, RefuelKg = s.RefuelKg, PlannedFl = s.PlannedFl, _crz = s.Crz,
@@ -656,7 +655,8 @@ namespace VelleBex.Flight
             Interrupted = true;
             Fields["flight-interrupted"] = "true";
             FinishFields();
-            Log("e", "Flight interrupted at " + Iso(_prevAt) + ", last position " + N(_lastLat, "0.0000") + "," + N(_lastLon, "0.0000") + ", " + N(_lastAlt, "0") + " ft");
+            var p = _prev;
+            Log("e", "Flight interrupted at " + Iso(_prevAt) + ", last position " + N(p?.Lat ?? _lastLat, "0.0000") + "," + N(p?.Lon ?? _lastLon, "0.0000") + ", " + N(p?.AltFt ?? _lastAlt, "0") + " ft");
         }
 
         /// <summary>Resume with the outage written into Total outage time; nothing counts as paused or flying during it.</summary>

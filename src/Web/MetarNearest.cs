@@ -46,14 +46,15 @@ namespace VelleBex.Web
             lock (_cache) { Tuple<DateTime, Metar> hit; if (_cache.TryGetValue(key, out hit) && (DateTime.UtcNow - hit.Item1).TotalMinutes < 10) return hit.Item2; }
             Metar best = null;
             if (!string.IsNullOrEmpty(icao)) best = Pick(await Get("api/data/metar?format=json&taf=true&ids=" + Uri.EscapeDataString(icao)).ConfigureAwait(false), lat, lon);
-            if (best == null) // no exact report — nearest airport in the ±1.5°×1.0° box
+            if (best == null || best.DistNm > 60) // no exact report near us — nearest airport in the ±1.5°×1.0° box
             {
                 // Box order is min lat, min lon, max lat, max lon.
                 string box = string.Format(CultureInfo.InvariantCulture, "{0:0.00},{1:0.00},{2:0.00},{3:0.00}", lat - 1.0, lon - 1.5, lat + 1.0, lon + 1.5);
                 best = Pick(await Get("api/data/metar?format=json&taf=true&bbox=" + box).ConfigureAwait(false), lat, lon);
             }
             // The ident query can return a report far from the aircraft — a crew tool needs the
-            // airport beside you, so drop anything past 60 nm rather than present it as current.
+            // airport beside you, so anything past 60 nm gives way to the box, and a box result
+            // past 60 nm is dropped rather than presented as current.
             if (best != null) { best.ForIcao = icao; if (best.DistNm > 60) best = null; }
             // ForIcao holds the requested ident even when the box fallback chose a different
             // Station.
@@ -106,6 +107,7 @@ namespace VelleBex.Web
         {
             if (!arr.HasValue || arr.Value.ValueKind != JsonValueKind.Array) return null;
             Metar best = null;
+            double bestD = double.MaxValue;
             foreach (var m in arr.Value.EnumerateArray())
             {
                 JsonElement la, lo;
@@ -113,7 +115,8 @@ namespace VelleBex.Web
                 if (!m.TryGetProperty("lat", out la) || !m.TryGetProperty("lon", out lo) || la.ValueKind != JsonValueKind.Number || lo.ValueKind != JsonValueKind.Number) continue;
                 double d = Tracker.Nm(lat, lon, la.GetDouble(), lo.GetDouble());
                 // Strictly closer only: on equal distance the earlier report stays.
-                if (best != null && d >= best.DistNm) continue;
+                if (d >= bestD) continue;
+                bestD = d;
                 best = new Metar { Lat = la.GetDouble(), Lon = lo.GetDouble(), Station = Str(m, "icaoId"), Raw = Str(m, "rawOb"), Taf = Str(m, "rawTaf"), Category = Str(m, "fltCat"), ObsTime = Str(m, "reportTime"), DistNm = Math.Round(d, 1) };
             }
             return best;
