@@ -1,7 +1,4 @@
-using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using System.Windows;
-using Microsoft.FlightSimulator.SimConnect;
 
 namespace VelleBex.Sim;
 
