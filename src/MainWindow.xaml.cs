@@ -49,13 +49,13 @@ namespace VelleBex
         private bool _prefiling;
         private bool _filed;
         private readonly List<object> _track = new List<object>();
-        private DateTime _lastTrack = DateTime.MinValue, _lastShadow = DateTime.MinValue, _routeAt59 = DateTime.MinValue;
+        private DateTime _lastTrack = DateTime.MinValue, _lastShadow = DateTime.MinValue, _routeAt = DateTime.MinValue;
         private DateTime _lastMapMetar = DateTime.MinValue, _lastRadar = DateTime.MinValue;
         private bool _mapMetarBusy, _radarBusy;
         private object _radarCache;
-        private readonly HttpClient _trafficHttp59 = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-        private readonly HashSet<string> _trafficBusy59 = new HashSet<string>();
-        private readonly Dictionary<string, DateTime> _trafficAt59 = new Dictionary<string, DateTime>();
+        private readonly HttpClient _trafficHttp = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        private readonly HashSet<string> _trafficBusy = new HashSet<string>();
+        private readonly Dictionary<string, DateTime> _trafficAt = new Dictionary<string, DateTime>();
         private DateTime _lastSend = DateTime.MinValue;
         private Telemetry? _lastT;
         private bool _armed;
@@ -124,7 +124,7 @@ namespace VelleBex
             Title = "VelleBex · v" + ver.Major + "." + ver.Minor + "." + Math.Max(0, ver.Build);
             Loaded += async (s, e) => await InitWeb();
             PreviewKeyDown += (s, e) => { if (e.Key == Key.Escape && _mapFull) { SetMapFull(false); e.Handled = true; } };
-            Closed += (s, e) => { _liveTimer.Stop(); _sim?.Dispose(); _api?.Dispose(); _wx.Dispose(); _trafficHttp59.Dispose(); };
+            Closed += (s, e) => { _liveTimer.Stop(); _sim?.Dispose(); _api?.Dispose(); _wx.Dispose(); _trafficHttp.Dispose(); };
             // The timer is started by ConnectWeb. Each tick refreshes live flights and then
             // bookings.
             _liveTimer.Tick += async (s, e) => { await LoadLive(); await LoadBids(); };
@@ -150,7 +150,7 @@ namespace VelleBex
             };
             // Every touchdown goes to the page. The overlay opens only for a descent of at least 1
             // fpm (fpm <= -1.0).
-            _sim.Touchdown += (fpm, g) => { Post("touchdown59", new { fpm, g }); if (fpm <= -1.0) LandingShow(fpm, g); };
+            _sim.Touchdown += (fpm, g) => { Post("touchdown", new { fpm, g }); if (fpm <= -1.0) LandingShow(fpm, g); };
             _sim.ProceduresReady += rows => Post("proc", new { ok = rows.Count > 0, icao = _procIcao, rows, airac = Airac.Read() });
             _sim.Crashed += () => { _trk.MarkCrash(); PostArgs("log", "Simulátor hlási pád lietadla.", "The simulator reports a crash."); };
             _sim.ConnectionChanged += c =>
@@ -282,7 +282,7 @@ namespace VelleBex
             finally { _radarBusy = false; }
         }
 
-        private async Task Traffic59(string source)
+        private async Task Traffic(string source)
         {
             // Only these four source names are fetched. Any other value is ignored without a
             // reply.
@@ -292,19 +292,19 @@ namespace VelleBex
             if (source == "acars" && _api != null) { await LoadLive(); return; }
             // Per source: one request in flight and a 25 s gap between starts. The start time is
             // stored before the fetch, so failures are throttled too.
-            if (_trafficBusy59.Contains(source) || (_trafficAt59.TryGetValue(source, out var at) && (DateTime.UtcNow - at).TotalSeconds < 25)) return;
-            _trafficAt59[source] = DateTime.UtcNow; _trafficBusy59.Add(source);
+            if (_trafficBusy.Contains(source) || (_trafficAt.TryGetValue(source, out var at) && (DateTime.UtcNow - at).TotalSeconds < 25)) return;
+            _trafficAt[source] = DateTime.UtcNow; _trafficBusy.Add(source);
             try
             {
                 var url = source == "amber" ? "https://traffic.partner.example/api/acars"
                     : source == "acars" ? new Uri(new Uri(_cfg.BaseUrl), "api/acars").AbsoluteUri
                     : "https://data.vatsim.net/v3/vatsim-data.json";
-                var txt = await _trafficHttp59.GetStringAsync(url);
+                var txt = await _trafficHttp.GetStringAsync(url);
                 using var doc = JsonDocument.Parse(txt);
                 var r = doc.RootElement;
                 if (source is "acars" or "amber")
                 {
-                    Post("traffic59", new { source, ok = true, rows = r.GetProperty("data").Clone() });
+                    Post("traffic", new { source, ok = true, rows = r.GetProperty("data").Clone() });
                 }
                 else
                 {
@@ -334,7 +334,7 @@ namespace VelleBex
                     // Always posted as "vatsim", so the filtered list has its own tablet cache key
                     // even when "vatall" was asked. The unfiltered rest follows under the asked
                     // source.
-                    Post("traffic59", new { source = "vatsim", ok = true, rows, updated });
+                    Post("traffic", new { source = "vatsim", ok = true, rows, updated });
                     var atc = new List<object>();
                     foreach (var key in new[] { "controllers", "atis" })
                     {
@@ -351,12 +351,12 @@ namespace VelleBex
                             atc.Add(new { cs = S(a, "callsign"), freq = S(a, "frequency"), facility = fac, atis = key == "atis", letter = key == "atis" ? S(a, "atis_code") : null, text = string.Join(" ", lines) });
                         }
                     }
-                    Post("atc59", new { ok = true, rows = atc, moves });
-                    if (all) Post("traffic59", new { source, ok = true, rows = others, updated });
+                    Post("atc", new { ok = true, rows = atc, moves });
+                    if (all) Post("traffic", new { source, ok = true, rows = others, updated });
                 }
             }
-            catch (Exception) { Post("traffic59", new { source, ok = false }); }
-            finally { _trafficBusy59.Remove(source); }
+            catch (Exception) { Post("traffic", new { source, ok = false }); }
+            finally { _trafficBusy.Remove(source); }
         }
 
         /// Large-map mode; the page is told to enter or leave it.
@@ -417,7 +417,7 @@ namespace VelleBex
                         if (_tabletTraffic == null)
                         {
                             _tabletTraffic = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
-                            _tabletTraffic.Tick += async (s, e) => { if (_tablet != null && _tablet.SeenRecently) { await Traffic59("vatall"); await Traffic59("acars"); } };
+                            _tabletTraffic.Tick += async (s, e) => { if (_tablet != null && _tablet.SeenRecently) { await Traffic("vatall"); await Traffic("acars"); } };
                         }
                         _tabletTraffic.Start();
                     }
@@ -482,15 +482,15 @@ namespace VelleBex
         private void Post(string type, object data)
         {
             var msg = new { type, data };
-            // Every post is also cached for the tablet under its type. traffic59 is cached per
-            // source ("traffic59:vatsim" and so on), so one source does not overwrite another.
+            // Every post is also cached for the tablet under its type. traffic is cached per
+            // source ("traffic:vatsim" and so on), so one source does not overwrite another.
             if (_tablet != null)
             {
                 // The payload is serialized and parsed back to read "source", because data is an
                 // anonymous object.
                 var json = JsonSerializer.Serialize(data);
                 string src = null;
-                if (type == "traffic59")
+                if (type == "traffic")
                 {
                     using var doc = JsonDocument.Parse(json);
                     src = S(doc.RootElement, "source");
@@ -583,20 +583,20 @@ namespace VelleBex
                     try { if (!_sim.RequestProcedures(pi)) Post("proc", new { ok = false, error = "sim", icao = pi }); }
                     catch (COMException) { Post("proc", new { ok = false, error = "sim", icao = pi }); }
                     break;
-                case "traffic59":
-                    await Traffic59(S(msg, "source"));
+                case "traffic":
+                    await Traffic(S(msg, "source"));
                     break;
-                case "track59":
-                    var id59 = S(msg, "id");
+                case "track":
+                    var id = S(msg, "id");
                     // Routes are fetched for ids of 1–80 safe characters, at most once per second
                     // across all ids. Anything else is answered with ok=false.
-                    if (_api != null && id59 != null && System.Text.RegularExpressions.Regex.IsMatch(id59, "^[A-Za-z0-9_-]{1,80}$") && (DateTime.UtcNow - _routeAt59).TotalSeconds >= 1)
+                    if (_api != null && id != null && System.Text.RegularExpressions.Regex.IsMatch(id, "^[A-Za-z0-9_-]{1,80}$") && (DateTime.UtcNow - _routeAt).TotalSeconds >= 1)
                     {
-                        _routeAt59 = DateTime.UtcNow;
-                        try { var tr = await _api.Track(id59); Post("track59", new { id = id59, ok = true, track = tr }); }
-                        catch (Exception) { Post("track59", new { id = id59, ok = false }); }
+                        _routeAt = DateTime.UtcNow;
+                        try { var tr = await _api.Track(id); Post("track", new { id, ok = true, track = tr }); }
+                        catch (Exception) { Post("track", new { id, ok = false }); }
                     }
-                    else Post("track59", new { id = id59, ok = false });
+                    else Post("track", new { id, ok = false });
                     break;
                 case "fullscreen":
                     if (!msg.TryGetProperty("enabled", out var full) || (full.ValueKind != JsonValueKind.True && full.ValueKind != JsonValueKind.False)) break;

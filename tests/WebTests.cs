@@ -185,11 +185,11 @@ namespace VelleBex.Tests
                 Assert.False(t.SeenRecently);
 
                 t.Cache("phase", "[\"climb\",12.5]");
-                t.Cache("traffic59:vatsim", "{\"ok\":true,\"rows\":[]}");
+                t.Cache("traffic:vatsim", "{\"ok\":true,\"rows\":[]}");
                 var s = JsonDocument.Parse(await http.GetStringAsync("/state?k=secret")).RootElement;
                 Assert.Equal("en", s.GetProperty("lang").GetString());
                 Assert.Equal("climb", s.GetProperty("phase")[0].GetString());
-                Assert.True(s.GetProperty("traffic59:vatsim").GetProperty("ok").GetBoolean());
+                Assert.True(s.GetProperty("traffic:vatsim").GetProperty("ok").GetBoolean());
                 Assert.True(t.SeenRecently);
 
                 Assert.Contains("<html>", await http.GetStringAsync("/?k=secret"));

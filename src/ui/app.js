@@ -364,14 +364,14 @@ const on = {
     $("radar").innerHTML = esc(new Date(d.time * 1000).toISOString().substring(11, 16)) + "Z<br><img width='256' height='256' src='" +
       esc(d.url.replace("{z}", z).replace("{x}", x).replace("{y}", y)) + "'>";
   },
-  traffic59: d => { if (d.ok) S.traffic[d.source] = d.rows; else delete S.traffic[d.source]; renderTraffic(); },
-  atc59: d => {
+  traffic: d => { if (d.ok) S.traffic[d.source] = d.rows; else delete S.traffic[d.source]; renderTraffic(); },
+  atc: d => {
     if (!d.ok) return;
     $("atc").innerHTML = "<h3>ATC</h3>" + table(["CS", "MHz", ""], d.rows.map(a => [esc(a.cs + (a.letter ? " " + a.letter : "")), esc(a.freq), esc(a.text)]));
   },
-  track59: d => { S.track = d.ok ? trackPoints(d.track) : null; drawMap(); },
+  track: d => { S.track = d.ok ? trackPoints(d.track) : null; drawMap(); },
   flownpath: d => { S.path = (d || []).concat(S.path); drawMap(); },
-  touchdown59: d => { $("touch").textContent = L().touchdown + ": " + n(d.fpm) + " fpm · G " + n(d.g, 2); },
+  touchdown: d => { $("touch").textContent = L().touchdown + ": " + n(d.fpm) + " fpm · G " + n(d.g, 2); },
   landing: a => { $("touch").textContent = L().landing + ": " + n(a[0]) + " fpm"; },
   update: d => { S.update = Object.assign({ type: "update" }, d); renderUpdate(); },
   updating: d => { S.update = Object.assign({ type: "updating" }, d); renderUpdate(); },
@@ -385,8 +385,8 @@ const on = {
 };
 
 // What these messages drew holds words, so it is kept and drawn again after a language switch.
-const drawn = { summary: "summary", pireps: "pireps", live: "live", proc: "proc", mapmetars: "mapmetars", atc59: "atc59",
-  touchdown59: "touch", landing: "touch", fullscreen: "fullscreen" };
+const drawn = { summary: "summary", pireps: "pireps", live: "live", proc: "proc", mapmetars: "mapmetars", atc: "atc",
+  touchdown: "touch", landing: "touch", fullscreen: "fullscreen" };
 
 host.addEventListener("message", e => {
   const m = e.data, f = m && on[m.type], d = m && (m.args !== undefined ? m.args : m.data);
@@ -411,13 +411,13 @@ for (const b of document.querySelectorAll("[data-cmd]")) b.onclick = () => {
   if (b.dataset.cmd === "endflight") S.flying = false;
   send(b.dataset.cmd);
 };
-for (const b of document.querySelectorAll("[data-src]")) b.onclick = () => send("traffic59", { source: b.dataset.src });
+for (const b of document.querySelectorAll("[data-src]")) b.onclick = () => send("traffic", { source: b.dataset.src });
 document.addEventListener("click", e => {
   const a = e.target.closest("a");
   if (!a) return;
   e.preventDefault();
   if (a.dataset.url) send("open", { url: a.dataset.url });
-  if (a.dataset.track) send("track59", { id: a.dataset.track });
+  if (a.dataset.track) send("track", { id: a.dataset.track });
 });
 
 $("bid").onchange = () => {
