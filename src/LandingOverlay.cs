@@ -90,7 +90,7 @@ namespace VelleBex {
             big.Children.Add(new TextBlock { Text = "−" + Math.Round(abs).ToString(inv), Foreground = rc, FontSize = 46, FontWeight = FontWeights.Black });
             big.Children.Add(new TextBlock { Text = " fpm", Foreground = _sub, FontSize = 19, FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 9) });
 
-            var grid = new UniformGrid2(3);
+            var grid = new AutoGrid(3);
             grid.Add(Cell("G", d.G.ToString("0.00", inv)));
             grid.Add(Cell(d.En ? "Speed" : "Rýchlosť", Math.Round(d.Ias).ToString(inv) + " kt"));
             grid.Add(Cell(d.En ? "Flaps" : "Klapky", Math.Round(d.Flaps).ToString(inv) + " %"));
@@ -118,10 +118,10 @@ namespace VelleBex {
         }
 
         /// <summary>Mriežka so šírkou stĺpcov podľa obsahu (jako CSS grid), nie po páskach.</summary>
-        sealed class UniformGrid2 {
+        sealed class AutoGrid {
             readonly int _cols; int _n;
             public readonly Grid Panel = new Grid();
-            public UniformGrid2(int cols) { _cols = cols; for (int i = 0; i < cols; i++) Panel.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); }
+            public AutoGrid(int cols) { _cols = cols; for (int i = 0; i < cols; i++) Panel.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); }
             public void Add(FrameworkElement e) {
                 // Items fill row by row, so with 3 columns the 4th item (n=3) goes to row 1,
                 // column 0.

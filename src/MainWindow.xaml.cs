@@ -509,9 +509,9 @@ namespace VelleBex
         private void PostArgs(string type, params object[] args)
         {
             _tablet?.Cache(type, JsonSerializer.Serialize(args));
-            Post2(new { type, args });
+            PostIfReady(new { type, args });
         }
-        private void Post2(object msg) { if (_ready) Web.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(msg)); }
+        private void PostIfReady(object msg) { if (_ready) Web.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(msg)); }
 
         private void Status() => Post("status", new
         {
@@ -1046,7 +1046,7 @@ namespace VelleBex
                     ? JsonSerializer.Deserialize<Dictionary<string, object>>(_unsentBody.Value.GetRawText())
                     : CanSend ? AcarsLink.FileBody(_trk, null) : null;
                 if (body == null) { Post("sendstate", new { state = "cannot" }); return; }
-                var state = await _link.File_(_pirepId, body);
+                var state = await _link.FilePirep(_pirepId, body);
                 // Marked filed only after the web accepted it. On failure, the stored body stays
                 // for a retry.
                 _filed = true;
@@ -1161,8 +1161,7 @@ namespace VelleBex
         {
             if (_pending == null) return;
             var now = DateTime.UtcNow;
-            double nm, kt;
-            var action = Recovery.Decide(_pending, now, _sim != null && _sim.Connected ? _lastT : (Telemetry?)null, _flightCfg, out nm, out kt);
+            var action = Recovery.Decide(_pending, now, _sim != null && _sim.Connected ? _lastT : null, _flightCfg, out _, out _);
             // The decision is checked again at click time. If it is no longer "ok", the page only
             // gets the new state.
             if (action != "ok") { ResumeState(); return; }

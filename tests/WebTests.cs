@@ -258,9 +258,9 @@ namespace VelleBex.Tests
                 // A 401 while filing keeps the report for another try.
                 link.Status("P1", "ONB");
                 web.Answer = p => (401, "unauthenticated");
-                await Assert.ThrowsAsync<IOException>(() => link.File_("P1", fb));
+                await Assert.ThrowsAsync<IOException>(() => link.FilePirep("P1", fb));
                 web.Answer = p => (200, "{\"data\":{\"state\":4}}");
-                Assert.Equal(4, await link.File_("P1", fb));
+                Assert.Equal(4, await link.FilePirep("P1", fb));
             }
             finally { File.Delete(file); }
         }

@@ -665,13 +665,13 @@ namespace VelleBex.Flight
             // The outage runs from the last sample to now and counts as neither paused, block nor
             // flight time. Clearing _prev keeps the position jump out of distance and teleports,
             // and the fuel hold keeps a fuel change during the outage from counting as a refuel.
-            double out_ = Math.Max(0, (now - _prevAt).TotalSeconds);
-            OutageSeconds += out_;
+            double outage = Math.Max(0, (now - _prevAt).TotalSeconds);
+            OutageSeconds += outage;
             _prev = null;
             _prevAt = now;
             _fuelHold = now.AddSeconds(30);
             FinishFields();
-            Log("e", "Flight resumed after " + Hms(out_));
+            Log("e", "Flight resumed after " + Hms(outage));
         }
 
         // ---- rules ----------------------------------------------------

@@ -92,7 +92,7 @@ namespace VelleBex.Web
         /// transport failures still propagate and keep the queue intact.</summary>
         public async Task<bool> Flush()
         {
-            // A second caller during a drain gets false, the same answer as offline; File_ treats
+            // A second caller during a drain gets false, the same answer as offline; FilePirep treats
             // both as a reason to stop.
             if (_busy) { return false; }
             _busy = true;
@@ -131,7 +131,7 @@ namespace VelleBex.Web
         }
 
         /// <summary>Returns the new state (4 = GRADED, 5 = DENIED) or null if unknown.</summary>
-        public async Task<int?> File_(string id, Dictionary<string, object> body)
+        public async Task<int?> FilePirep(string id, Dictionary<string, object> body)
         {
             // Flush first so position/log writes queued in the air beat the state-3 conflict check.
             if (!await Flush().ConfigureAwait(false)) throw new IOException("queue");
