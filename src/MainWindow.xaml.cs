@@ -411,7 +411,7 @@ namespace VelleBex
                         if (_tabletJob != null) _tablet.Cache("job", _tabletJob);
                         // The URL carries the access key as the k query value. A rekey therefore
                         // changes the URL.
-                        url = "http://" + host + ":" + 8743 + "/?k=" + _cfg.TabletKey;
+                        url = "http://" + host + ":" + TabletServer.Port + "/?k=" + _cfg.TabletKey;
                         // The traffic timer is created once and reused across restarts. Its tick
                         // fetches only while a tablet has been seen recently.
                         if (_tabletTraffic == null)
@@ -1527,7 +1527,7 @@ namespace VelleBex
                 gs = t.GsKt,
                 hdg = t.HdgTrue,
                 vs = t.VsFpm,
-                fuel = t.FuelLbs * 0.45359237,
+                fuel = t.FuelLbs * Tracker.LbsToKg,
                 flaps = t.FlapsPct,
                 gear = t.GearHandle > 0.5,
                 ground = t.OnGround > 0.5,

@@ -186,7 +186,7 @@ namespace VelleBex.Sim
             new System.Collections.Generic.Dictionary<string, double>();
 
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
-        private struct LProbeData { [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)] public double[] V; }
+        private struct LProbeData { [MarshalAs(UnmanagedType.ByValArray, SizeConst = MaxL)] public double[] V; }
 
         private void OnData(SimConnect s, SIMCONNECT_RECV_SIMOBJECT_DATA d)
         {

@@ -167,7 +167,7 @@ namespace VelleBex.Web
                 { "fuel_used", Math.Round(Math.Max(0, t.FuelStartKg - t.FuelKg) * KgToLbs, 1) }, // fuel is lb in phpVMS
                 { "landing_rate", t.LandingFpm ?? 0 }, // null = no touchdown heard (skipped)
                 { "score", t.Score },
-                { "source_name", "CalmeTix" },
+                { "source_name", AmberApi.SourceName },
                 { "fields", t.Fields.Where(f => f.Key != "flight-interrupted" && f.Value != "").ToDictionary(f => f.Key, f => f.Value) }
             };
             // null = time not captured (built off-airport / watcher attached late) —
@@ -196,7 +196,7 @@ namespace VelleBex.Web
                 { "flight_number", f.GetProperty("flight_number").ToString() },
                 { "dpt_airport_id", f.GetProperty("dpt_airport_id").GetString() },
                 { "arr_airport_id", f.GetProperty("arr_airport_id").GetString() },
-                { "source_name", "CalmeTix" }
+                { "source_name", AmberApi.SourceName }
             };
             JsonElement ro;
             if (f.TryGetProperty("route_code", out ro) && ro.ValueKind == JsonValueKind.String) b["route_code"] = ro.GetString();
