@@ -917,7 +917,7 @@ namespace VelleBex
                 using var doc = JsonDocument.Parse(File.ReadAllText(UnsentFile));
                 var r = doc.RootElement;
                 _pirepId = S(r, "pirep");
-                _unsentBody = r.TryGetProperty("body", out var b) && b.ValueKind == JsonValueKind.Object ? b.Clone() : (JsonElement?)null;
+                _unsentBody = r.TryGetProperty("body", out var b) && b.ValueKind == JsonValueKind.Object ? b.Clone() : null;
                 Post("floglist", r.GetProperty("log").Clone());
                 Post("summary", r.GetProperty("report").Clone());
                 // Manual sending is offered only when sending is on and both the id and a stored
@@ -1111,10 +1111,9 @@ namespace VelleBex
             _lastResume = DateTime.UtcNow;
             var snap = _pending;
             var now = DateTime.UtcNow;
-            double minutes, distanceNm;
             // Live telemetry counts only while the sim is connected. Otherwise the decision uses
             // the snapshot alone.
-            var action = Recovery.Decide(snap, now, _sim != null && _sim.Connected ? _lastT : (Telemetry?)null, _flightCfg, out minutes, out distanceNm);
+            var action = Recovery.Decide(snap, now, _sim != null && _sim.Connected ? _lastT : null, _flightCfg, out var minutes, out var distanceNm);
             Post("resume", new
             {
                 ok = action,

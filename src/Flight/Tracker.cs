@@ -301,8 +301,7 @@ namespace VelleBex.Flight
             // copied at the end of the previous call, so a switch shows here only if Sys is
             // updated before Update runs.
             foreach (var s in Sys)
-            { string nm; bool pv;
-                if (SysNames.TryGetValue(s.Key, out nm) && _sysPrev.TryGetValue(s.Key, out pv) && pv != s.Value) Log("s", nm + " set to " + (s.Value ? "on" : "off")); }
+                if (SysNames.TryGetValue(s.Key, out var nm) && _sysPrev.TryGetValue(s.Key, out var pv) && pv != s.Value) Log("s", nm + " set to " + (s.Value ? "on" : "off"));
             var engs = new[] { p.Eng1, p.Eng2, p.Eng3, p.Eng4 };
             var engsNow = new[] { t.Eng1, t.Eng2, t.Eng3, t.Eng4 };
             for (int i = 0; i < 4; i++)
@@ -486,7 +485,7 @@ namespace VelleBex.Flight
             // Clearing _prevAlong stops a crossing from being detected across a sample with no
             // runway match.
             if (e == null) { _prevAlong = double.NaN; return; }
-            double along, cl; e.Place(t.Lat, t.Lon, out along, out cl);
+            e.Place(t.Lat, t.Lon, out var along, out _);
             // Threshold crossing height is taken when the along-track distance to the same runway
             // end goes from negative to zero or positive between consecutive samples.
             if (e == _tchEnd && _prevAlong < 0 && along >= 0)
@@ -498,7 +497,7 @@ namespace VelleBex.Flight
         {
             var e = a?.Best(t.Lat, t.Lon, t.HdgTrue);
             if (e == null) return;
-            double along, cl; e.Place(t.Lat, t.Lon, out along, out cl);
+            e.Place(t.Lat, t.Lon, out var along, out var cl);
             Fields[prefix + "-runway"] = e.Name;
             Fields[prefix + "-heading-deviation"] = N(AirportInfo.Diff(t.HdgTrue, e.Hdg));
             // Place distances are in metres, as the log below prints them, and are stored in feet;
@@ -744,14 +743,12 @@ namespace VelleBex.Flight
                     _armed.Remove(r.Id);
                     continue;
                 }
-                double sofar;
-                _since.TryGetValue(r.Id, out sofar);
+                _since.TryGetValue(r.Id, out var sofar);
                 sofar += dt; _since[r.Id] = sofar;
                 if (sofar < r.Delay || _armed.Contains(r.Id)) continue;
 
                 bool logged = Deductions.Any(d => d.Item1 == r.Text);
-                double last;
-                _cool.TryGetValue(r.Id, out last);
+                _cool.TryGetValue(r.Id, out var last);
                 // Matching is by rule text, so deductions carried over by Restore also block
                 // non-repeating rules. After Restore both _cool and _clock start from zero.
                 if (logged && !r.Repeat || (logged && _clock - last < r.Cooldown)) continue;

@@ -83,14 +83,13 @@ namespace VelleBex.Sim {
 
         public void Item(SIMCONNECT_RECV_FACILITY_DATA d) {
             if (d.Data == null || d.Data.Length == 0) return;
-            var kind = (SIMCONNECT_FACILITY_DATA_TYPE)(int)d.Type;
+            var kind = (SIMCONNECT_FACILITY_DATA_TYPE)d.Type;
             object o = d.Data[0];
             if (o is ProcLeg lg) {
-                Node n;
                 // A leg only attaches to a record that was already stored under its parent id.
                 // Legs with both coordinates within 0.0001 degrees of zero are dropped, and the
                 // rest are kept as [lat, lon, fix] rounded to 5 decimals.
-                if (_nodes.TryGetValue(d.ParentUniqueRequestId, out n)
+                if (_nodes.TryGetValue(d.ParentUniqueRequestId, out var n)
                     && (Math.Abs(lg.Lat) > 0.0001 || Math.Abs(lg.Lon) > 0.0001))
                     n.Pts.Add(new object[] { Math.Round(lg.Lat, 5), Math.Round(lg.Lon, 5), (lg.Fix ?? "").Trim() });
                 return;
@@ -135,8 +134,7 @@ namespace VelleBex.Sim {
             // or APP is skipped.
             foreach (uint id in _order) {
                 Node n = _nodes[id];
-                List<object> f;
-                if (n.Kind != "T" || !byParent.TryGetValue(n.Parent, out f)) continue;
+                if (n.Kind != "T" || !byParent.TryGetValue(n.Parent, out var f)) continue;
                 if (n.Pts.Count > 0) f.Add(new { n = n.Name, f = n.Pts });
                 // A runway transition adds its runway to the parent's runway list once, so a
                 // procedure can be matched by landing runway.

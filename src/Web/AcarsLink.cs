@@ -139,11 +139,9 @@ namespace VelleBex.Web
             // of the pirep.
             await _api.SendJson(HttpMethod.Post, "api/pireps/" + id + "/file", JsonSerializer.Serialize(body)).ConfigureAwait(false);
             var r = await _api.SendJson(HttpMethod.Get, "api/pireps/" + id, null).ConfigureAwait(false);
-            JsonElement d;
-            JsonElement s;
             // Null when data.state is missing or not a number; any other number is returned as is,
             // not only 4 or 5.
-            return (r.TryGetProperty("data", out d) && d.TryGetProperty("state", out s) && s.ValueKind == JsonValueKind.Number) ? (int?)s.GetInt32() : null;
+            return (r.TryGetProperty("data", out var d) && d.TryGetProperty("state", out var s) && s.ValueKind == JsonValueKind.Number) ? s.GetInt32() : null;
         }
 
         /// <summary>Lb per kg for fuel conversion in the filing body.</summary>
@@ -198,13 +196,10 @@ namespace VelleBex.Web
                 { "arr_airport_id", f.GetProperty("arr_airport_id").GetString() },
                 { "source_name", AmberApi.SourceName }
             };
-            JsonElement ro;
-            if (f.TryGetProperty("route_code", out ro) && ro.ValueKind == JsonValueKind.String) b["route_code"] = ro.GetString();
-            JsonElement lg;
+            if (f.TryGetProperty("route_code", out var ro) && ro.ValueKind == JsonValueKind.String) b["route_code"] = ro.GetString();
             // Any non-null route_leg is sent as text, so a numeric leg of 2 becomes "2".
-            if (f.TryGetProperty("route_leg", out lg) && lg.ValueKind != JsonValueKind.Null) b["route_leg"] = lg.ToString();
-            JsonElement ft;
-            if (f.TryGetProperty("flight_type", out ft) && ft.ValueKind == JsonValueKind.String) b["flight_type"] = ft.GetString();
+            if (f.TryGetProperty("route_leg", out var lg) && lg.ValueKind != JsonValueKind.Null) b["route_leg"] = lg.ToString();
+            if (f.TryGetProperty("flight_type", out var ft) && ft.ValueKind == JsonValueKind.String) b["flight_type"] = ft.GetString();
             if (!string.IsNullOrEmpty(route)) b["route"] = route;
             // These comparisons are on nullable values, so null, zero and negative numbers all
             // leave the key out instead of sending null.
@@ -214,23 +209,19 @@ namespace VelleBex.Web
             if (zfwLbs > 0) b["zfw"] = zfwLbs;
             if (plannedNm > 0) b["planned_distance"] = plannedNm;
             if (plannedMin > 0) b["planned_flight_time"] = plannedMin;
-            JsonElement simbrief;
-            if (f.TryGetProperty("simbrief", out simbrief) && simbrief.ValueKind == JsonValueKind.Object)
+            if (f.TryGetProperty("simbrief", out var simbrief) && simbrief.ValueKind == JsonValueKind.Object)
             {
-                JsonElement sid;
                 // The simbrief id must be a JSON string here; GetString throws on any other kind.
-                if (simbrief.TryGetProperty("id", out sid)) b["simbrief_id"] = sid.GetString();
-                JsonElement sub, fares;
-                if (simbrief.TryGetProperty("subfleet", out sub) && sub.ValueKind == JsonValueKind.Object
-                    && sub.TryGetProperty("fares", out fares) && fares.ValueKind == JsonValueKind.Array)
+                if (simbrief.TryGetProperty("id", out var sid)) b["simbrief_id"] = sid.GetString();
+                if (simbrief.TryGetProperty("subfleet", out var sub) && sub.ValueKind == JsonValueKind.Object
+                    && sub.TryGetProperty("fares", out var fares) && fares.ValueKind == JsonValueKind.Array)
                 {
                     var fl = new List<object>();
                     foreach (var fa in fares.EnumerateArray())
                     {
-                        JsonElement fi, fc;
                         // Fare rows without a numeric count are skipped; the id still has to be an
                         // integer or GetInt32 throws.
-                        if (fa.TryGetProperty("id", out fi) && fa.TryGetProperty("count", out fc) && fc.ValueKind == JsonValueKind.Number)
+                        if (fa.TryGetProperty("id", out var fi) && fa.TryGetProperty("count", out var fc) && fc.ValueKind == JsonValueKind.Number)
                             fl.Add(new { id = fi.GetInt32(), count = fc.GetInt32() });
                     }
                     // fares is omitted when no usable row was found, not sent as an empty array.
@@ -244,14 +235,12 @@ namespace VelleBex.Web
         /// "SimBrief OFP wins" rule the reconcile step uses — then the flight-level one.</summary>
         public static int? AircraftId(JsonElement bid)
         {
-            JsonElement bs, bai;
             // Order: flight.simbrief.aircraft_id, then the bid's own top-level aircraft_id; null
             // when neither is a number. A bid without flight throws.
-            if (bid.GetProperty("flight").TryGetProperty("simbrief", out bs)
-                && bs.ValueKind == JsonValueKind.Object && bs.TryGetProperty("aircraft_id", out bai) && bai.ValueKind == JsonValueKind.Number)
+            if (bid.GetProperty("flight").TryGetProperty("simbrief", out var bs)
+                && bs.ValueKind == JsonValueKind.Object && bs.TryGetProperty("aircraft_id", out var bai) && bai.ValueKind == JsonValueKind.Number)
                 return bai.GetInt32();
-            JsonElement fai;
-            return (bid.TryGetProperty("aircraft_id", out fai) && fai.ValueKind == JsonValueKind.Number) ? (int?)fai.GetInt32() : null;
+            return (bid.TryGetProperty("aircraft_id", out var fai) && fai.ValueKind == JsonValueKind.Number) ? fai.GetInt32() : null;
         }
     }
 }

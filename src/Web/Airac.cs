@@ -60,8 +60,7 @@ namespace VelleBex.Web
                         // Any failure here, including a missing cycle key or a non-string cycle or
                         // revision, leaves nav null, so match is false.
                         nav = doc.RootElement.GetProperty("cycle").GetString();
-                        System.Text.Json.JsonElement r;
-                        rev = doc.RootElement.TryGetProperty("revision", out r) ? r.GetString() : null;
+                        rev = doc.RootElement.TryGetProperty("revision", out var r) ? r.GetString() : null;
                     }
                 }
             }

@@ -43,7 +43,7 @@ namespace VelleBex.Web
             string key = (icao ?? "") + "|" + Math.Round(lat, 1).ToString(CultureInfo.InvariantCulture) + "|" + Math.Round(lon, 1).ToString(CultureInfo.InvariantCulture);
             // Null results are cached too, so a failed or too-distant lookup is not retried for 10
             // minutes for that key.
-            lock (_cache) { Tuple<DateTime, Metar> hit; if (_cache.TryGetValue(key, out hit) && (DateTime.UtcNow - hit.Item1).TotalMinutes < 10) return hit.Item2; }
+            lock (_cache) { if (_cache.TryGetValue(key, out var hit) && (DateTime.UtcNow - hit.Item1).TotalMinutes < 10) return hit.Item2; }
             Metar best = null;
             if (!string.IsNullOrEmpty(icao)) best = Pick(await Get("api/data/metar?format=json&taf=true&ids=" + Uri.EscapeDataString(icao)).ConfigureAwait(false), lat, lon);
             if (best == null || best.DistNm > 60) // no exact report near us — nearest airport in the ±1.5°×1.0° box
@@ -67,7 +67,7 @@ namespace VelleBex.Web
             // Area uses whole-degree keys (48.6 becomes 49) and a ±2°×±3° box clamped to valid
             // coordinates, so neighbouring positions share one download.
             string key = Math.Round(lat).ToString(CultureInfo.InvariantCulture) + "|" + Math.Round(lon).ToString(CultureInfo.InvariantCulture);
-            lock (_areaCache) { Tuple<DateTime, List<Metar>> old; if (_areaCache.TryGetValue(key, out old) && (DateTime.UtcNow - old.Item1).TotalMinutes < 10) return old.Item2; }
+            lock (_areaCache) { if (_areaCache.TryGetValue(key, out var old) && (DateTime.UtcNow - old.Item1).TotalMinutes < 10) return old.Item2; }
             string box = string.Format(CultureInfo.InvariantCulture, "{0:0.00},{1:0.00},{2:0.00},{3:0.00}", Math.Max(-90, lat - 2), Math.Max(-180, lon - 3), Math.Min(90, lat + 2), Math.Min(180, lon + 3));
             var data = await Get("api/data/metar?format=json&bbox=" + box).ConfigureAwait(false);
             // A failed download returns null without caching, so the next call tries again; an
@@ -76,8 +76,7 @@ namespace VelleBex.Web
             var rows = new List<Metar>();
             foreach (var m in data.Value.EnumerateArray())
             {
-                JsonElement la, lo;
-                if (!m.TryGetProperty("lat", out la) || !m.TryGetProperty("lon", out lo) || la.ValueKind != JsonValueKind.Number || lo.ValueKind != JsonValueKind.Number) continue;
+                if (!m.TryGetProperty("lat", out var la) || !m.TryGetProperty("lon", out var lo) || la.ValueKind != JsonValueKind.Number || lo.ValueKind != JsonValueKind.Number) continue;
                 rows.Add(new Metar { Station = Str(m, "icaoId"), Raw = Str(m, "rawOb"), Category = Str(m, "fltCat"), ObsTime = Str(m, "reportTime"), Lat = la.GetDouble(), Lon = lo.GetDouble() });
                 // At most 150 stations are kept per area.
                 if (rows.Count >= 150) break;
@@ -110,9 +109,8 @@ namespace VelleBex.Web
             double bestD = double.MaxValue;
             foreach (var m in arr.Value.EnumerateArray())
             {
-                JsonElement la, lo;
                 // Reports without numeric coordinates can't be ranked by distance and are skipped.
-                if (!m.TryGetProperty("lat", out la) || !m.TryGetProperty("lon", out lo) || la.ValueKind != JsonValueKind.Number || lo.ValueKind != JsonValueKind.Number) continue;
+                if (!m.TryGetProperty("lat", out var la) || !m.TryGetProperty("lon", out var lo) || la.ValueKind != JsonValueKind.Number || lo.ValueKind != JsonValueKind.Number) continue;
                 double d = Tracker.Nm(lat, lon, la.GetDouble(), lo.GetDouble());
                 // Strictly closer only: on equal distance the earlier report stays.
                 if (d >= bestD) continue;
@@ -125,7 +123,7 @@ namespace VelleBex.Web
         /// <summary>
         /// Missing or non-string fields give "", never null.
         /// </summary>
-        private static string Str(JsonElement e, string name) { JsonElement p; return e.TryGetProperty(name, out p) && p.ValueKind == JsonValueKind.String ? p.GetString() : ""; }
+        private static string Str(JsonElement e, string name) { return e.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() : ""; }
 
         public void Dispose() { _http.Dispose(); }
     }

@@ -68,7 +68,7 @@ namespace VelleBex.Web
             {
                 var s = File.Exists(FilePath) ? (JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath)) ?? new Settings()) : new Settings();
                 // The key must never travel without https — an old or hand-edited settings file could hold any URL.
-                Uri u; if (!Uri.TryCreate(s.BaseUrl ?? "", UriKind.Absolute, out u) || u.Scheme != Uri.UriSchemeHttps) s.BaseUrl = AmberApi.DefaultBase;
+                if (!Uri.TryCreate(s.BaseUrl ?? "", UriKind.Absolute, out var u) || u.Scheme != Uri.UriSchemeHttps) s.BaseUrl = AmberApi.DefaultBase;
                 // Rewriting the file from this object drops the plaintext property, since ApiKey
                 // is never serialized.
                 if (File.Exists(FilePath) && File.ReadAllText(FilePath).Contains("\"ApiKey\"")) s.Save(); // drop any legacy plaintext key
