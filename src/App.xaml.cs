@@ -32,14 +32,13 @@ namespace VelleBex {
         [DllImport("user32.dll")] static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
 
         public void InitializeComponent() {
-            this.StartupUri = new System.Uri("MainWindow.xaml", System.UriKind.Relative);
+            this.StartupUri = new Uri("MainWindow.xaml", UriKind.Relative);
         }
 
         /// <summary>
         /// WPF needs an STA thread.
         /// </summary>
-        [System.STAThreadAttribute()]
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [STAThread]
         public static void Main() {
             var app = new App();
             app.InitializeComponent();

@@ -1499,13 +1499,13 @@ namespace VelleBex
         {
             var now = DateTime.UtcNow;
 
-            // 1) Apply the aircraft profile's local variables to the sample.
+            // Apply the aircraft profile's local variables to the sample.
             _lvars.Apply(_flightCfg.ProfileFor(t.Title), _sim.LvarValues, ref t, _trk.Sys);
 
-            // 2) Remember the newest sample for disconnect recovery.
+            // Remember the newest sample for disconnect recovery.
             _lastT = t;
 
-            // 3) While a flight awaits recovery, re-evaluate it every two seconds.
+            // While a flight awaits recovery, re-evaluate it every two seconds.
             if (_pending != null && (now - _lastResume).TotalSeconds >= 2)
             {
                 ResumeState();

@@ -338,7 +338,7 @@ namespace VelleBex.Flight
                             Set(t.GsKt > 5 ? "taxi" : "pushback");
                             BlockOff = now; Fields["blocks-off-time-real"] = Iso(now); Fields["blocks-off-time-sim"] = Sim(simSec);
                             Log("e", "Started pushback");
-                            if (Phase == "taxi") TaxiOut(now, t);   // 0.0.19.4: "Started taxi out" at the same moment
+                            if (Phase == "taxi") TaxiOut(now, t);   // "Started taxi out" at the same moment
                         }
                     }
                     break;
@@ -414,11 +414,11 @@ namespace VelleBex.Flight
                 case "landing":
                     if (!onGround)
                     {
-                        // 0.0.16: only airborne again once clear of the runway.
+                        // Only airborne again once clear of the runway.
                         if (t.AglFt > 100) { Set("climb"); _level = 0; _afterGa = true; _desc = 0; Log("e", "Touch and go"); Landed = null; }
                         else
                         {
-                            // 0.0.20.8: count one distinct bounce, once.
+                            // Count one distinct bounce, once.
                             _airSince += dt;
                             // A bounce is counted on a sample whose time off the ground falls
                             // between 1 and 2 s. Shorter hops are not counted, and touching down
@@ -474,7 +474,7 @@ namespace VelleBex.Flight
 
         private void StandStart(Telemetry t)
         {
-            // 0.0.18.5: own gate at departure, taken once.
+            // Own gate at departure, taken once.
             if (Phase == "boarding" && DepAirport != null && !Fields.ContainsKey("departure-gate"))
             {
                 string g = DepAirport.NearestStand(t.Lat, t.Lon, 0.15);
@@ -547,7 +547,7 @@ namespace VelleBex.Flight
             Fields["landing-time-real"] = Iso(now); Fields["landing-time-sim"] = Sim(simSec);
             Log("e", "Landing rate: " + N(fpm, "0"));
             RunwayFields(ArrAirport, t, "arrival");
-            // 0.0.17.3 / 0.0.18.7: hard-landing threshold is a rule parameter, reported as entered.
+            // The hard-landing threshold is a rule parameter, reported as entered.
             var hard = _cfg.Rules.FirstOrDefault(r => r.Id == "HARD_LANDING" && r.Enabled);
             // The rate is compared by magnitude, so a Param of 600 flags -650 fpm.
             if (hard != null && Math.Abs(fpm) > hard.Param) Hit(hard);
@@ -587,7 +587,7 @@ namespace VelleBex.Flight
         // ---- snapshot and restore ---------------------------------------------
 
         /// <summary>
-        /// Capture the live tracker for the per-second timer (0.0.16). _prev is copied rather
+        /// Capture the live tracker for the per-second timer. _prev is copied rather
         /// than shared, so a later Update cannot rewrite an in-flight save.
         /// </summary>
         public FlightSnap Snap(string shadowFile)
@@ -689,7 +689,7 @@ namespace VelleBex.Flight
 
         private static readonly string[] GroundMoving = { "pushback", "taxi", "taxiin" };
 
-        private static readonly System.Collections.Generic.Dictionary<string, string> SysNames = new System.Collections.Generic.Dictionary<string, string>
+        private static readonly Dictionary<string, string> SysNames = new Dictionary<string, string>
         {
             { "battery", "Battery" }, { "apu", "APU" }, { "packs", "Packs" }, { "seatbelts", "Seatbelts" }, { "antiice", "Anti-Ice" },
         };

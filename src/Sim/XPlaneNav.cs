@@ -146,7 +146,7 @@ namespace VelleBex.Sim {
 					// Legs that can't be placed are dropped, and a segment left with no points is
 					// omitted.
 					var pts = p.Segs[seg].Select(l => Point(l, icao, home, rwys, fixes)).Where(x => x != null).ToList();
-					if (pts.Count > 0) tr.Add(new { name = seg, @pts = pts });
+					if (pts.Count > 0) tr.Add(new { name = seg, pts });
 				}
 				result.Add(new { kind = p.Kind, title, rwys = rwSet, transitions = tr });
 			}
